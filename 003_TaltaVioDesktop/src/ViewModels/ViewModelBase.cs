@@ -1,0 +1,14 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using TaltaVio.Core;
+
+namespace TaltaVio.Desktop.ViewModels;
+
+/// <summary>
+/// Shared base so every view model gets ObservableObject change notification.
+/// </summary>
+public abstract class ViewModelBase : ObservableObject
+{
+    protected ViewModelBase()
+    {
+    }
+}
