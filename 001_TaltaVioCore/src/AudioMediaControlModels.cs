@@ -36,7 +36,7 @@ public sealed record MediaSessionInfo(
 }
 
 public sealed record MediaSessionSelection(
-    MediaSessionInfo Session,
+    MediaSessionInfo? Session,
     bool HasPlayingSession,
     bool IsAmbiguous,
     string Detail);

@@ -2,6 +2,34 @@ using System;
 
 namespace TaltaVio.Core;
 
+public sealed record AudioAsset(
+    Guid Id,
+    string DisplayName,
+    string ManagedFileName,
+    string Sha256,
+    long SizeBytes,
+    TimeSpan Duration,
+    DateTimeOffset ImportedAtUtc,
+    bool IsValid);
+
+public sealed record WeeklySchedule(
+    Guid Id,
+    Guid AudioAssetId,
+    DayOfWeek DayOfWeek,
+    TimeOnly LocalTime,
+    bool IsEnabled,
+    int Priority,
+    DateTimeOffset CreatedAtUtc,
+    Guid? ConfigurationId = null,
+    bool ResumeSpotifyAfterPlayback = true)
+{
+    /// <summary>
+    /// Rows saved before configurations existed have no group id and stand alone under their own
+    /// id, as the schema migration fills them.
+    /// </summary>
+    public Guid EffectiveConfigurationId => ConfigurationId ?? Id;
+}
+
 public sealed record PlaybackHistoryEntry(
     Guid Id,
     Guid? ScheduleId,

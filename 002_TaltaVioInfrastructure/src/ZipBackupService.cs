@@ -119,6 +119,9 @@ public sealed class ZipBackupService(AppPaths paths) : IBackupService
                 await ExportAsync(safety, cancellationToken);
                 File.Copy(paths.DatabasePath, paths.DatabasePath + ".before-restore", overwrite: true);
             }
+            // Pooled connections still hold the old database and its WAL; closing them now folds
+            // the WAL into the old file, so none of it is written over the restored one later.
+            SqliteConnection.ClearAllPools();
             // Leftover -wal or -shm files belong to the old database and must not be paired with
             // the copied-in file.
             if (File.Exists(paths.DatabasePath + "-wal")) File.Delete(paths.DatabasePath + "-wal");

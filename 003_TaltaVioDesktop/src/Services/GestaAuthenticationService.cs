@@ -23,6 +23,8 @@ public sealed record GestaSession(
     string AcademyName,
     DateTimeOffset ExpiresAt);
 
+public enum AuthenticationCheckState { Valid, Invalid, Offline }
+
 public sealed record AuthenticationCheck(
     AuthenticationCheckState State,
     string Message,

@@ -3,7 +3,8 @@ using TaltaVio.Core;
 namespace TaltaVio.Desktop.Services;
 
 /// <summary>
-/// Every factory here returns the Windows implementation regardless of the running OS.
+/// Every factory here returns the Windows implementation, except the startup manager, which needs
+/// the registry and is unsupported on other systems.
 /// </summary>
 public static class PlatformServices
 {
@@ -24,7 +25,7 @@ public static class PlatformServices
 
     public static IStartupManager CreateStartupManager()
     {
-        return new WindowsStartupManager();
+        return OperatingSystem.IsWindows() ? new WindowsStartupManager() : new UnsupportedStartupManager();
     }
 
     public static IUserNotificationService CreateUserNotificationService()

@@ -24,12 +24,12 @@ public sealed record HistoryRow(
     private static string ResultName(PlaybackResult result) => result switch
     {
         PlaybackResult.Completed => "Concluído",
-        PlaybackResult.PausedForConflict => "Ignorado por conflito",
-        PlaybackResult.MissedDuringSuspension => "Perdido durante suspensão",
-        PlaybackResult.FileUnavailableOrEmpty => "Arquivo indisponível",
-        PlaybackResult.AudioOutputUnavailable => "Saída de áudio indisponível",
+        PlaybackResult.SkippedConflict => "Ignorado por conflito",
+        PlaybackResult.MissedWhileSuspended => "Perdido durante suspensão",
+        PlaybackResult.FileUnavailable => "Arquivo indisponível",
+        PlaybackResult.AudioDeviceUnavailable => "Saída de áudio indisponível",
         PlaybackResult.SpotifyPauseFailed => "Falha ao pausar player",
-        PlaybackResult.Failed => "Falha na reprodução",
+        PlaybackResult.PlaybackFailed => "Falha na reprodução",
         PlaybackResult.Interrupted => "Interrompido",
         PlaybackResult.Cancelled => "Cancelado",
         _ => result.ToString()

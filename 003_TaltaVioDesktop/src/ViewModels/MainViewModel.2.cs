@@ -78,7 +78,7 @@ public partial class MainViewModel : ViewModelBase
             foreach (var item in AudioVolumeFiles)
             {
                 item.Status = $"Processando em {AudioVolumePercent:0.#}%…";
-                var result = await _audioVolumeService.ExportAsync(item.SourcePath, DownloadsDirectory, AudioVolumePercent);
+                var result = await audioVolumeProcessor.ExportAsync(item.SourcePath, DownloadsDirectory, AudioVolumePercent);
                 // The destination path is recorded on failure too, so the row shows where the
                 // output was meant to go.
                 item.DestinationPath = result.DestinationPath;
@@ -121,7 +121,7 @@ public partial class MainViewModel : ViewModelBase
     {
         try
         {
-            var settings = await _repository.GetSettingsAsync();
+            var settings = await repository.GetSettingsAsync();
             await LoadMediaSessionsAsync(settings.SpotifySessionId);
         }
         catch (Exception exception)
@@ -132,7 +132,7 @@ public partial class MainViewModel : ViewModelBase
 
     private async Task LoadMediaSessionsAsync(string? savedSessionId)
     {
-        var sessions = await _spotifyService.GetAvailableSessionsAsync();
+        var sessions = await mediaSessions.GetAvailableSessionsAsync();
         // Automatic is always the first entry, ahead of the detected sessions.
         Replace(MediaSessions, new[] { MediaSessionInfo.Automatic }.Concat(sessions));
         // A saved id that no longer matches any session yields null from FirstOrDefault; the next
@@ -173,12 +173,12 @@ public partial class MainViewModel : ViewModelBase
         {
             try
             {
-                await _audioLibrary.ImportAsync(file.Path.LocalPath);
+                await audioLibrary.ImportAsync(file.Path.LocalPath);
                 imported++;
             }
             catch (DuplicateAudioException duplicate)
             {
-                var confirmed = await _dialog.ConfirmAsync(
+                var confirmed = await dialogs.ConfirmAsync(
                     Owner,
                     "Áudio já importado",
                     $"“{Path.GetFileName(file.Path.LocalPath)}” corresponde ao áudio “{duplicate.Existing.DisplayName}” já cadastrado. Deseja substituí-lo? As programações vinculadas serão preservadas.",
@@ -193,7 +193,7 @@ public partial class MainViewModel : ViewModelBase
                 // by the sibling catch below, and it would abort the rest of the files.
                 try
                 {
-                    await _audioLibrary.ReplaceAsync(duplicate.Existing, file.Path.LocalPath);
+                    await audioLibrary.ReplaceAsync(duplicate.Existing, file.Path.LocalPath);
                     replaced++;
                 }
                 catch (Exception exception)
@@ -240,13 +240,13 @@ public partial class MainViewModel : ViewModelBase
         }
 
         // Deletion is impossible until an admin password exists; there is no unprotected path.
-        if (!await _adminPassword.HasPasswordAsync())
+        if (!await adminPasswords.HasPasswordAsync())
         {
             Status = "Configure uma senha administrativa na aba Configurações antes de excluir áudios.";
             return;
         }
 
-        var password = await _dialog.PromptPasswordAsync(
+        var password = await dialogs.PromptPasswordAsync(
             Owner,
             "Excluir áudio",
             $"Informe a senha administrativa para excluir permanentemente “{audio.DisplayName}”.",
@@ -257,13 +257,13 @@ public partial class MainViewModel : ViewModelBase
             Status = "Exclusão cancelada.";
             return;
         }
-        if (!await _adminPassword.VerifyAsync(password))
+        if (!await adminPasswords.VerifyAsync(password))
         {
             Status = "Senha administrativa incorreta. O áudio não foi excluído.";
             return;
         }
 
-        await _audioLibrary.DeleteAsync(audio);
+        await audioLibrary.DeleteAsync(audio);
         SelectedAudio = null;
         await RefreshAsync();
         Status = "Áudio excluído da biblioteca gerenciada. O histórico foi preservado.";
@@ -279,28 +279,28 @@ public partial class MainViewModel : ViewModelBase
 
         // Changing an existing password requires the current one; first-time setup skips this
         // step.
-        if (await _adminPassword.HasPasswordAsync())
+        if (await adminPasswords.HasPasswordAsync())
         {
-            var current = await _dialog.PromptPasswordAsync(Owner, "Alterar senha administrativa", "Informe a senha administrativa atual.", "Continuar");
+            var current = await dialogs.PromptPasswordAsync(Owner, "Alterar senha administrativa", "Informe a senha administrativa atual.", "Continuar");
             if (current is null)
             {
                 Status = "Alteração de senha cancelada.";
                 return;
             }
-            if (!await _adminPassword.VerifyAsync(current))
+            if (!await adminPasswords.VerifyAsync(current))
             {
                 Status = "Senha administrativa atual incorreta.";
                 return;
             }
         }
 
-        var password = await _dialog.PromptPasswordAsync(Owner, "Nova senha administrativa", "Crie uma senha administrativa com pelo menos 8 caracteres.", "Continuar");
+        var password = await dialogs.PromptPasswordAsync(Owner, "Nova senha administrativa", "Crie uma senha administrativa com pelo menos 8 caracteres.", "Continuar");
         if (password is null)
         {
             Status = "Configuração de senha cancelada.";
             return;
         }
-        var confirmation = await _dialog.PromptPasswordAsync(Owner, "Confirmar senha administrativa", "Digite novamente a nova senha administrativa.", "Salvar senha");
+        var confirmation = await dialogs.PromptPasswordAsync(Owner, "Confirmar senha administrativa", "Digite novamente a nova senha administrativa.", "Salvar senha");
         if (confirmation is null)
         {
             Status = "Configuração de senha cancelada.";
@@ -315,7 +315,7 @@ public partial class MainViewModel : ViewModelBase
 
         try
         {
-            await _adminPassword.SetPasswordAsync(password);
+            await adminPasswords.SetPasswordAsync(password);
             AdminPasswordStatus = "Senha administrativa configurada";
             Status = "Senha administrativa salva com proteção PBKDF2-SHA256.";
         }
@@ -334,7 +334,7 @@ public partial class MainViewModel : ViewModelBase
         }
         // The new state is derived from the display text: only "Ativo" disables; any other state
         // enables the whole configuration.
-        await _repository.SetScheduleConfigurationEnabledAsync(SelectedSchedule.ConfigurationId, SelectedSchedule.State != "Ativo");
+        await repository.SetScheduleConfigurationEnabledAsync(SelectedSchedule.ConfigurationId, SelectedSchedule.State != "Ativo");
         await RefreshAsync();
         Status = "Estado de toda a configuração atualizado.";
     }
@@ -349,7 +349,7 @@ public partial class MainViewModel : ViewModelBase
         }
 
         var resume = !SelectedSchedule.Schedule.ResumeSpotifyAfterPlayback;
-        await _repository.SetScheduleConfigurationResumeSpotifyAsync(SelectedSchedule.ConfigurationId, resume);
+        await repository.SetScheduleConfigurationResumeSpotifyAsync(SelectedSchedule.ConfigurationId, resume);
         await RefreshAsync();
         Status = resume
             ? "Esta configuração voltará a retomar o player após o áudio."
@@ -369,16 +369,16 @@ public partial class MainViewModel : ViewModelBase
         // Two-click delete: the first click arms confirmation for this configuration for 10
         // seconds. A second click deletes only if it is on the same configuration and within that
         // window; otherwise it re-arms.
-        if (_deleteConfirmationId != id || _clock.UtcNow > _deleteConfirmationUntilUtc)
+        if (deleteConfirmationId != id || clock.UtcNow > deleteConfirmationUntilUtc)
         {
-            _deleteConfirmationId = id;
-            _deleteConfirmationUntilUtc = _clock.UtcNow.AddSeconds(10);
+            deleteConfirmationId = id;
+            deleteConfirmationUntilUtc = clock.UtcNow.AddSeconds(10);
             DeleteScheduleButtonText = "Confirmar exclusão";
             Status = "Clique novamente em “Confirmar exclusão” nos próximos 10 segundos para apagar toda a configuração.";
             return;
         }
 
-        await _repository.DeleteScheduleConfigurationAsync(id);
+        await repository.DeleteScheduleConfigurationAsync(id);
         ResetDeleteConfirmation();
         await RefreshAsync();
         Status = "Configuração excluída. O histórico de reproduções foi preservado.";
@@ -395,9 +395,9 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             Status = "Reproduzindo teste…";
-            await _audioLibrary.ValidateAsync(SelectedAudio);
+            await audioLibrary.ValidateAsync(SelectedAudio);
             // A null device id makes playback follow the system default device.
-            await _player.PlayAsync(_audioLibrary.ResolvePath(SelectedAudio), FollowDefaultAudioDevice ? null : SelectedAudioDevice?.Id);
+            await audioPlayer.PlayAsync(audioLibrary.ResolvePath(SelectedAudio), FollowDefaultAudioDevice ? null : SelectedAudioDevice?.Id);
             Status = "Teste concluído.";
         }
         catch (Exception exception)
@@ -411,10 +411,10 @@ public partial class MainViewModel : ViewModelBase
     {
         try
         {
-            _windowsStartup.SetEnabled(StartWithWindows);
+            startupManager.SetEnabled(StartWithWindows);
             // Startup registration is applied before saving. Grace minutes are clamped to 0–60, so
             // 90 is stored as 60 and -5 as 0. Automatic session selection is stored as a null id.
-            await _repository.SaveSettingsAsync(new AppSettings(AnnouncementsEnabled, StartWithWindows, Math.Clamp(MissedEventGraceMinutes, 0, 60), SelectedAudioDevice?.Id, FollowDefaultAudioDevice, SelectedMediaSession is { IsAutomatic: false } ? SelectedMediaSession.Id : null, false));
+            await repository.SaveSettingsAsync(new AppSettings(AnnouncementsEnabled, StartWithWindows, Math.Clamp(MissedEventGraceMinutes, 0, 60), SelectedAudioDevice?.Id, FollowDefaultAudioDevice, SelectedMediaSession is { IsAutomatic: false } ? SelectedMediaSession.Id : null, false));
             Status = "Configurações salvas localmente.";
         }
         catch (Exception exception)
@@ -444,7 +444,7 @@ public partial class MainViewModel : ViewModelBase
 
         try
         {
-            await _backup.ExportAsync(file.Path.LocalPath);
+            await backupService.ExportAsync(file.Path.LocalPath);
             Status = "Backup exportado e validado. Nenhum dado original foi alterado.";
         }
         catch (Exception exception)
@@ -452,7 +452,7 @@ public partial class MainViewModel : ViewModelBase
             // GetBaseException surfaces the innermost error instead of a wrapping exception's
             // message.
             Status = "Falha ao exportar o backup: " + exception.GetBaseException().Message + ". Os dados originais foram preservados.";
-            await _dialog.ShowMessageAsync(Owner, "Não foi possível criar o backup", Status);
+            await dialogs.ShowMessageAsync(Owner, "Não foi possível criar o backup", Status);
         }
     }
 
@@ -477,17 +477,17 @@ public partial class MainViewModel : ViewModelBase
 
         try
         {
-            await _backup.RestoreAsync(files[0].Path.LocalPath);
+            await backupService.RestoreAsync(files[0].Path.LocalPath);
             // The repository is re-initialized against the restored data before the view is
             // refreshed from it.
-            await _repository.InitializeAsync();
+            await repository.InitializeAsync();
             await RefreshAsync();
             Status = "Backup restaurado. Reinicie o aplicativo antes da próxima programação.";
         }
         catch (Exception exception)
         {
             Status = "Falha ao restaurar: " + exception.GetBaseException().Message + ". O backup atual dos dados foi preservado.";
-            await _dialog.ShowMessageAsync(Owner, "Não foi possível restaurar o backup", Status);
+            await dialogs.ShowMessageAsync(Owner, "Não foi possível restaurar o backup", Status);
         }
     }
 
@@ -541,7 +541,7 @@ public partial class MainViewModel : ViewModelBase
         var date = DateOnly.FromDateTime(NewCustomHolidayDate.Value.Date);
         // "Today" is taken in the clock's configured time zone, not the machine's, so the
         // past-date check matches the scheduler.
-        var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(_clock.UtcNow, _clock.LocalTimeZone).Date);
+        var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(clock.UtcNow, clock.LocalTimeZone).Date);
         // Only one-off dates are rejected when past; a recurring holiday may be created from a
         // past date.
         if (!NewCustomHolidayRecursAnnually && date < today)
@@ -563,7 +563,7 @@ public partial class MainViewModel : ViewModelBase
         }
 
         var id = Guid.NewGuid();
-        await _repository.SaveCustomHolidayAsync(
+        await repository.SaveCustomHolidayAsync(
             new CustomHolidayDefinition(
                 id,
                 NewCustomHolidayName.Trim(),
@@ -571,7 +571,7 @@ public partial class MainViewModel : ViewModelBase
                 date.Day,
                 NewCustomHolidayRecursAnnually ? null : date.Year,
                 NewCustomHolidayRecursAnnually,
-                _clock.UtcNow));
+                clock.UtcNow));
         // The trimmed name is captured before the input field is cleared.
         var name = NewCustomHolidayName.Trim();
         NewCustomHolidayName = string.Empty;
@@ -605,12 +605,12 @@ public partial class MainViewModel : ViewModelBase
         var consequence = affectedItems == 0
             ? "Nenhuma programação de áudio será afetada."
             : $"Também serão removidas {affectedItems} programação(ões) de áudio vinculada(s) a esse feriado. Os arquivos da biblioteca não serão apagados.";
-        if (!await _dialog.ConfirmAsync(Owner, "Excluir feriado personalizado", $"Deseja excluir “{row.Holiday.Name}”? {consequence}", "Excluir feriado"))
+        if (!await dialogs.ConfirmAsync(Owner, "Excluir feriado personalizado", $"Deseja excluir “{row.Holiday.Name}”? {consequence}", "Excluir feriado"))
         {
             return;
         }
 
-        await _repository.DeleteCustomHolidayAsync(id);
+        await repository.DeleteCustomHolidayAsync(id);
         await RefreshAsync();
         HolidayStatus = $"“{row.Holiday.Name}” foi excluído. Os feriados nacionais permanecem disponíveis.";
     }

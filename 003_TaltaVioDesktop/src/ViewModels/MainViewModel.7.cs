@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using TaltaVio.Core;
-using TaltaVio.Desktop.RemoteControl;
 using TaltaVio.Infrastructure;
 using System.Text.Json;
 using Windows.Media.Control;
@@ -23,57 +22,51 @@ public partial class MainViewModel
         var selectedHolidayPresetId = SelectedHolidayProgramPreset?.Id;
         var selectedNationalHolidayDate = SelectedNationalHoliday?.Holiday.Date;
         var selectedCustomHolidayId = SelectedNationalHoliday?.CustomHolidayId;
-        var audio = await _backend.GetAudioAssetsAsync();
+        var audio = await repository.GetAudioAssetsAsync();
         Replace(AudioAssets, audio);
         var names = audio.ToDictionary(x => x.Id, x => x.DisplayName);
         // There is one row per effective configuration, ordered by the CreatedAtUtc of the row's
         // schedule.
         Replace(
             Schedules,
-            (await _backend.GetSchedulesAsync())
+            (await repository.GetSchedulesAsync())
                 .GroupBy(x => x.EffectiveConfigurationId)
-                .Select(group => CreateScheduleRow(group, names))
+                .Select(group => new ScheduleRow(group.ToArray(), names.GetValueOrDefault(group.First().AudioAssetId, "Áudio ausente")))
                 .OrderBy(x => x.Schedule.CreatedAtUtc)
         );
         Replace(
             History,
-            (await _backend.GetHistoryAsync(100)).Select(x => new HistoryRow
-            {
-                AudioDisplayName = names.GetValueOrDefault(x.AudioAssetId, "Áudio existente"),
-                LocalTimeLabel = DateTimeOffset.Parse(x.PlayedAtUtc).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),
-                Status = x.Status,
-                ErrorMessage = FriendlyStatusMessage(x)
-            })
+            (await repository.GetHistoryAsync(100)).Select(x => new HistoryRow(x, names.GetValueOrDefault(x.AudioAssetId, "Áudio existente")))
         );
-        var holidayTemplates = await _backend.GetHolidayTemplatesAsync();
-        Replace(HolidayTemplates, holidayTemplates.Select(HolidayTemplateRow.From));
+        var holidayTemplates = await repository.GetHolidayTemplatesAsync();
+        Replace(HolidayTemplates, holidayTemplates.Select(x => new HolidayTemplateRow(x, names.GetValueOrDefault(x.AudioAssetId, "Áudio ausente"))));
 
-        var holidayAssignments = await _backend.GetHolidayAssignmentsAsync();
+        var holidayAssignments = await repository.GetHolidayAssignmentsAsync();
         // Assignments whose template is gone are skipped, and ToDictionary throws if two templates
         // share an Id.
         var templateRows = HolidayTemplates.ToDictionary(x => x.Id);
         Replace(
             HolidayAssignments,
             holidayAssignments.Select(assignment =>
-                templateRows.TryGetValue(assignment.HolidayTemplateId, out var row)
-                    ? HolidayAssignmentRow.From(assignment, row, names)
+                templateRows.TryGetValue(assignment.TemplateId, out var row)
+                    ? new HolidayAssignmentRow(assignment, row.Template, row.AudioName)
                     : null
             ).OfType<HolidayAssignmentRow>()
         );
-        var holidayPresetItems = await _backend.GetHolidayProgramPresetItemsAsync();
+        var holidayPresetItems = await repository.GetHolidayProgramPresetItemsAsync();
         Replace(
             HolidayProgramPresets,
-            (await _backend.GetHolidayProgramPresetsAsync())
-                .Select(preset => HolidayPresetRow.From(
-                    preset,
-                    holidayPresetItems,
-                    templateRows,
-                    names))
+            (await repository.GetHolidayProgramPresetsAsync())
+                .Select(preset =>
+                {
+                    var items = holidayPresetItems.Where(x => x.PresetId == preset.Id).OrderBy(x => x.SortOrder).ToArray();
+                    return new HolidayPresetRow(preset, items, string.Join(", ", items.Select(x => names.GetValueOrDefault(x.AudioAssetId, "Áudio ausente")).Distinct()));
+                })
                 .Where(x => x.Items.Count > 0));
         // "Today" is taken in the configured local time zone, so holidays before that date are
         // filtered out below.
-        var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(_clock.UtcNow, _clock.LocalTimeZone).Date);
-        var customHolidays = await _backend.GetCustomHolidaysAsync();
+        var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(clock.UtcNow, clock.LocalTimeZone).Date);
+        var customHolidays = await repository.GetCustomHolidaysAsync();
         Replace(CustomHolidays, customHolidays);
         // Only enabled assignments count, so a date with only disabled ones shows 0.
         var assignmentCounts = holidayAssignments
@@ -85,11 +78,11 @@ public partial class MainViewModel
         var years = Enumerable.Range(today.Year, 2);
         // This covers the current year and the next one only.
         var holidays = years
-            .SelectMany(_holidayCalendar.GetForYear)
+            .SelectMany(holidayCalendar.GetForYear)
             .Where(x => x.Date >= today)
             .OrderBy(x => x.Date)
             .ToArray();
-        var customOccurrences = _customHolidayCalendar.GetOccurrences(customHolidays, today, years.Count());
+        var customOccurrences = customHolidayCalendar.GetOccurrences(customHolidays, today, years.Count());
         // When several custom holidays fall on one date, only the first occurrence is used to
         // replace a national holiday.
         var customByDate = customOccurrences
@@ -102,7 +95,7 @@ public partial class MainViewModel
                 // A custom holiday on the same date replaces the national one in the row, but the
                 // assignment count still comes from that date.
                 bool usesCustom = customByDate.TryGetValue(holiday.Date, out var custom);
-                var effective = usesCustom ? custom!.ToNationalHoliday() : holiday;
+                var effective = usesCustom ? new NationalHoliday(custom!.Date, custom.Name) : holiday;
                 // Only the first row on a date that has both a national and a custom holiday is
                 // marked combined; HashSet.Add returns false for later national holidays on the
                 // same date.
@@ -110,17 +103,17 @@ public partial class MainViewModel
                 return new NationalHolidayRow(
                     effective,
                     assignmentCounts.GetValueOrDefault(holiday.Date),
-                    usesCustom,
-                    custom?.Definition.Id,
+                    custom?.DefinitionId,
+                    custom?.RecursAnnually ?? false,
                     combined);
             })
             .Concat(customOccurrences
                 .Where(occurrence => !holidays.Any(n => n.Date == occurrence.Date))
                 .Select(occurrence => new NationalHolidayRow(
-                    occurrence.ToNationalHoliday(),
+                    new NationalHoliday(occurrence.Date, occurrence.Name),
                     assignmentCounts.GetValueOrDefault(occurrence.Date),
-                    true,
-                    occurrence.Definition.Id))
+                    occurrence.DefinitionId,
+                    occurrence.RecursAnnually))
             )
             .OrderBy(x => x.Holiday.Date)
             .ThenBy(x => x.Holiday.Name)
@@ -129,21 +122,21 @@ public partial class MainViewModel
             NationalHolidays,
             holidayRows
         );
-        var settings = await _backend.GetSettingsAsync();
+        var settings = await repository.GetSettingsAsync();
         AnnouncementsEnabled = settings.AnnouncementsEnabled;
-        StartWithWindows = _startup.IsEnabled;
+        StartWithWindows = startupManager.IsEnabled;
         FollowDefaultAudioDevice = settings.FollowDefaultAudioDevice;
         MissedEventGraceMinutes = settings.MissedEventGraceMinutes;
-        AdminPasswordStatus = await _passwordStore.HasPasswordAsync()
+        AdminPasswordStatus = await adminPasswords.HasPasswordAsync()
             ? "Senha administrativa configurada"
             : "Senha administrativa ainda não configurada";
         // A failure with devices or media sessions only sets Status; the selections below are
         // still restored.
         try
         {
-            var devices = await _audioOutput.GetOutputDevicesAsync();
+            var devices = await audioPlayer.GetOutputDevicesAsync();
             Replace(AudioDevices, devices);
-            SelectedAudioDevice = AudioDevices.FirstOrDefault(x => x.Id == settings.SelectedAudioDeviceId)
+            SelectedAudioDevice = AudioDevices.FirstOrDefault(x => x.Id == settings.AudioDeviceId)
                 ?? AudioDevices.FirstOrDefault(x => x.IsDefault);
             await LoadMediaSessionsAsync(settings.SpotifySessionId);
         }
@@ -168,7 +161,7 @@ public partial class MainViewModel
         // A custom holiday that no longer exists falls back to the first row with enabled
         // assignments, which can be null.
         SelectedNationalHoliday = selectedCustomHolidayId is not null
-            ? NationalHolidays.FirstOrDefault(x => x.CustomHolidayId == selectedCustomHolidayId) ?? NationalHolidays.FirstOrDefault(x => x.AudioAssignmentCount > 0)
+            ? NationalHolidays.FirstOrDefault(x => x.CustomHolidayId == selectedCustomHolidayId) ?? NationalHolidays.FirstOrDefault(x => x.ConfigurationCount > 0)
             : selectedNationalHolidayDate is null
                 ? NationalHolidays.FirstOrDefault()
                 : NationalHolidays.FirstOrDefault(x => x.Holiday.Date == selectedNationalHolidayDate) ?? NationalHolidays.FirstOrDefault(x => x.Holiday.Date >= today);

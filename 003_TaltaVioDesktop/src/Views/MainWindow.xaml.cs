@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace TaltaVio.Desktop.Views;
 
@@ -8,5 +9,14 @@ public partial class MainWindow : Window
     {
         // Loads the paired XAML layout; without it the window stays empty.
         InitializeComponent();
+        // The code templates serve the lists whose rows carry the names they bind.
+        NationalHolidayList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSummaryItem());
+        HolidayDayItemList.ItemTemplate = SummaryTemplate;
+        HistoryList.ItemTemplate = SummaryTemplate;
+        DayOptionList.ItemsPanel = WrapItemsPanel;
+        ScheduleRecurrenceBox.ItemTemplate = NameTemplate;
+        HolidayRecurrenceBox.ItemTemplate = NameTemplate;
+        HolidayPresetBox.ItemTemplate = NameTemplate;
+        AudioDeviceBox.ItemTemplate = NameTemplate;
     }
 }

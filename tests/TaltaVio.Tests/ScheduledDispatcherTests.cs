@@ -1,0 +1,80 @@
+using TaltaVio.Core;
+
+namespace TaltaVio.Tests;
+
+/// <summary>
+/// The scheduler as App.cs starts it: repository, evaluators, the announcement coordinator with the
+/// Windows player and media-session controller over the stand-ins.
+/// </summary>
+public class ScheduledDispatcherTests
+{
+    private static async Task<IReadOnlyList<PlaybackHistoryEntry>> RunAsync(TestHost host, Func<IReadOnlyList<PlaybackHistoryEntry>, bool> until, int extraPasses = 2, Action? betweenPasses = null)
+    {
+        using var cancellation = new CancellationTokenSource();
+        var run = host.CreateDispatcher().RunAsync(cancellation.Token);
+        await TestHost.WaitUntilAsync(async () => until(await host.Repository.GetHistoryAsync()));
+        betweenPasses?.Invoke();
+        await Task.Delay(TimeSpan.FromSeconds(1.1 * extraPasses));
+        cancellation.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        return await host.Repository.GetHistoryAsync();
+    }
+
+    private static WeeklySchedule Weekly(AudioAsset audio, TimeOnly time)
+        => new(Guid.NewGuid(), audio.Id, DayOfWeek.Monday, time, true, 0, DateTimeOffset.UtcNow, null, true);
+
+    [Fact]
+    public async Task DueWeeklyOccurrencePlaysOnceAcrossPassesAndTheNextOneInItsTurn()
+    {
+        using var host = new TestHost();
+        await host.Repository.InitializeAsync();
+        var audio = await host.ImportToneAsync("aviso");
+        var justMissed = Weekly(audio, new TimeOnly(9, 58));
+        var later = Weekly(audio, new TimeOnly(10, 1));
+        await host.Repository.SaveScheduleConfigurationAsync([justMissed]);
+        await host.Repository.SaveScheduleConfigurationAsync([later]);
+
+        var history = await RunAsync(host, h => h.Any(x => x.Result == PlaybackResult.Completed), betweenPasses: () => host.Clock.UtcNow = host.Clock.UtcNow.AddMinutes(2));
+
+        Assert.Equal([later.Id, justMissed.Id], history.Where(x => x.Result == PlaybackResult.Completed).OrderByDescending(x => x.ScheduledForUtc).Select(x => x.ScheduleId!.Value));
+        Assert.Equal(2, Directory.GetFiles(host.CaptureDirectory).Length);
+    }
+
+    [Fact]
+    public async Task SuppressedHolidayDatePlaysOnlyItsProgrammeAndDisabledAnnouncementsPlayNothing()
+    {
+        using var host = new TestHost();
+        await host.Repository.InitializeAsync();
+        var weeklyAudio = await host.ImportToneAsync("semanal");
+        var holidayAudio = await host.ImportToneAsync("feriado", amplitude: 0.3);
+        await host.Repository.SaveScheduleConfigurationAsync([Weekly(weeklyAudio, new TimeOnly(9, 59))]);
+        var template = new HolidayScheduleTemplate(Guid.NewGuid(), "Local", holidayAudio.Id, new TimeOnly(9, 58), new TimeOnly(9, 58), 0, 0, true, true, host.Clock.UtcNow);
+        await host.Repository.SaveHolidayDateItemAsync(template, new HolidayAssignment(Guid.NewGuid(), new DateOnly(2026, 12, 14), "Local", template.Id, true, true, host.Clock.UtcNow));
+
+        await host.Repository.SaveSettingsAsync(new AppSettings(AnnouncementsEnabled: false));
+        using (var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(1.5)))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host.CreateDispatcher().RunAsync(cancellation.Token));
+        Assert.Empty(await host.Repository.GetHistoryAsync());
+
+        await host.Repository.SaveSettingsAsync(new AppSettings());
+        var history = await RunAsync(host, h => h.Any(x => x.Result == PlaybackResult.Completed));
+        Assert.Equal(holidayAudio.Id, Assert.Single(history).AudioAssetId);
+    }
+
+    [Fact]
+    public async Task OccurrenceThatFellPastTheGraceWhileSuspendedIsRecordedOnceAsMissed()
+    {
+        using var host = new TestHost();
+        await host.Repository.InitializeAsync();
+        var audio = await host.ImportToneAsync("aviso");
+        var slept = Weekly(audio, new TimeOnly(10, 20));
+        await host.Repository.SaveScheduleConfigurationAsync([slept]);
+
+        var history = await RunAsync(host, _ => true, betweenPasses: () => host.Clock.UtcNow = host.Clock.UtcNow.AddHours(1), extraPasses: 3);
+
+        var missed = Assert.Single(history);
+        Assert.Equal(PlaybackResult.MissedWhileSuspended, missed.Result);
+        Assert.Equal(slept.Id, missed.ScheduleId);
+        Assert.False(Directory.Exists(host.CaptureDirectory));
+    }
+}
