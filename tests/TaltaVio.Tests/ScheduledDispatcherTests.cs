@@ -20,24 +20,49 @@ public class ScheduledDispatcherTests
         return await host.Repository.GetHistoryAsync();
     }
 
-    private static WeeklySchedule Weekly(AudioAsset audio, TimeOnly time)
-        => new(Guid.NewGuid(), audio.Id, DayOfWeek.Monday, time, true, 0, DateTimeOffset.UtcNow, null, true);
+    private static WeeklySchedule Weekly(AudioAsset audio, TimeOnly time, bool resumePlayer = true)
+        => new(Guid.NewGuid(), audio.Id, DayOfWeek.Monday, time, true, 0, DateTimeOffset.UtcNow, null, resumePlayer);
 
     [Fact]
-    public async Task DueWeeklyOccurrencePlaysOnceAcrossPassesAndTheNextOneInItsTurn()
+    public async Task DueWeeklyOccurrencePausesThePlayerPlaysOnceAcrossPassesAndResumes()
     {
         using var host = new TestHost();
         await host.Repository.InitializeAsync();
+        host.WriteSessions("""[{"id":"Spotify.exe","title":"Treino","status":"Playing","canPause":true}]""");
         var audio = await host.ImportToneAsync("aviso");
         var justMissed = Weekly(audio, new TimeOnly(9, 58));
-        var later = Weekly(audio, new TimeOnly(10, 1));
+        var keepsPaused = Weekly(audio, new TimeOnly(10, 1), resumePlayer: false);
         await host.Repository.SaveScheduleConfigurationAsync([justMissed]);
-        await host.Repository.SaveScheduleConfigurationAsync([later]);
+        await host.Repository.SaveScheduleConfigurationAsync([keepsPaused]);
 
-        var history = await RunAsync(host, h => h.Any(x => x.Result == PlaybackResult.Completed), betweenPasses: () => host.Clock.UtcNow = host.Clock.UtcNow.AddMinutes(2));
+        var history = await RunAsync(host, h => h.Any(x => x.Result == PlaybackResult.Completed), betweenPasses: () =>
+        {
+            Assert.Contains("\"Playing\"", File.ReadAllText(host.SessionsFile));
+            host.Clock.UtcNow = host.Clock.UtcNow.AddMinutes(2);
+        });
 
-        Assert.Equal([later.Id, justMissed.Id], history.Where(x => x.Result == PlaybackResult.Completed).OrderByDescending(x => x.ScheduledForUtc).Select(x => x.ScheduleId!.Value));
+        var completed = history.Where(x => x.Result == PlaybackResult.Completed).OrderBy(x => x.ScheduledForUtc).ToArray();
+        Assert.Equal([justMissed.Id, keepsPaused.Id], completed.Select(x => x.ScheduleId!.Value));
+        Assert.All(completed, x => Assert.True(x.SpotifyWasPlaying && x.SpotifyPausedByApp && x.SpotifySessionId == "Spotify.exe"));
+        Assert.Contains("Player retomado", completed[0].Detail);
+        Assert.Contains("permaneceu pausado", completed[1].Detail);
+        Assert.Contains("\"Paused\"", File.ReadAllText(host.SessionsFile));
         Assert.Equal(2, Directory.GetFiles(host.CaptureDirectory).Length);
+    }
+
+    [Fact]
+    public async Task SeveralPlayersPlayingLeaveTheAnnouncementUnplayed()
+    {
+        using var host = new TestHost();
+        await host.Repository.InitializeAsync();
+        host.WriteSessions("""[{"id":"Spotify.exe","status":"Playing"},{"id":"chrome","status":"Playing"}]""");
+        await host.Repository.SaveScheduleConfigurationAsync([Weekly(await host.ImportToneAsync("aviso"), new TimeOnly(9, 59))]);
+
+        var history = await RunAsync(host, h => h.Count > 0, extraPasses: 1);
+
+        Assert.Equal(PlaybackResult.SpotifyPauseFailed, Assert.Single(history).Result);
+        Assert.False(Directory.Exists(host.CaptureDirectory));
+        Assert.Equal(2, File.ReadAllText(host.SessionsFile).Split("Playing").Length - 1);
     }
 
     [Fact]

@@ -36,7 +36,8 @@ public sealed record AuthenticationCheck(
 /// </summary>
 public sealed class GestaAuthenticationService : IGestaAuthenticationService, IDisposable
 {
-    private static readonly Uri Endpoint = new("https://taltavio-auth.example/auth");
+    // TALTAVIO_AUTH_URL points the sign-in at another server, such as a local stand-in.
+    private static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("TALTAVIO_AUTH_URL") is { Length: > 0 } url ? url : "https://taltavio-auth.example/auth");
     private readonly ProtectedSessionStore _store;
     private readonly HttpClient _http;
     private readonly string _deviceId;

@@ -195,9 +195,11 @@ public partial class MainViewModel : ViewModelBase
         if (!TimeOnly.TryParseExact(ScheduleTime, "HH:mm", out var start)) { Status = "Informe o horário inicial no formato HH:mm."; return; }
         // As for holidays, a single play needs no end time.
         var interval = SelectedRecurrence?.Minutes ?? 0; var end = start; if (interval > 0 && !TimeOnly.TryParseExact(ScheduleEndTime, "HH:mm", out end)) { Status = "Informe o horário final no formato HH:mm."; return; }
+        var days = Days.Where(x => x.IsSelected).Select(x => x.Value).ToArray();
+        if (days.Length == 0) { Status = "Selecione pelo menos um dia da semana."; return; }
         var audio = SelectedAudio;
         IReadOnlyList<WeeklySchedule> schedules;
-        try { schedules = new ScheduleRecurrenceBuilder().Build(audio.Id, Days.Where(x => x.IsSelected).Select(x => x.Value), start, end, interval, Math.Clamp(SchedulePriority, -10, 10), clock.UtcNow, resumeSpotifyAfterPlayback: !KeepSpotifyPausedAfterPlayback); }
+        try { schedules = new ScheduleRecurrenceBuilder().Build(audio.Id, days, start, end, interval, Math.Clamp(SchedulePriority, -10, 10), clock.UtcNow, resumeSpotifyAfterPlayback: !KeepSpotifyPausedAfterPlayback); }
         catch (ArgumentException ex) { Status = ex.Message; return; }
         await repository.SaveScheduleConfigurationAsync(schedules.ToArray());
         await RefreshAsync();

@@ -12,7 +12,6 @@ public partial class MainWindow : Window
         // The code templates serve the lists whose rows carry the names they bind.
         NationalHolidayList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSummaryItem());
         HolidayDayItemList.ItemTemplate = SummaryTemplate;
-        HistoryList.ItemTemplate = SummaryTemplate;
         DayOptionList.ItemsPanel = WrapItemsPanel;
         ScheduleRecurrenceBox.ItemTemplate = NameTemplate;
         HolidayRecurrenceBox.ItemTemplate = NameTemplate;
