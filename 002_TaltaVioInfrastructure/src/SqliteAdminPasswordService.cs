@@ -22,7 +22,7 @@ public sealed class SqliteAdminPasswordService(AppPaths paths) : IAdminPasswordS
     public async Task SetPasswordAsync(string password, CancellationToken cancellationToken = default)
     {
         if (password is null || password.Length < MinimumLength)
-            throw new ArgumentException($"A senha administrativa precisa ter pelo menos {MinimumLength} caracteres.", nameof(password));
+            throw new ArgumentException($"A senha administrativa precisa ter pelo menos {MinimumLength} caracteres.");
         var salt = RandomNumberGenerator.GetBytes(SaltBytes);
         var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, Iterations, HashAlgorithmName.SHA256, HashBytes);
         await using var connection = new SqliteConnection(_connectionString);
