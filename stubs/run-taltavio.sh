@@ -1,9 +1,16 @@
 #!/usr/bin/env bash
 # Starts TALTAVIO on this machine with its stand-ins: the GestaAuth sign-in stand-in on
 # 127.0.0.1:$AUTH_PORT, the WindowsHost settings pointed into $STANDIN_HOME, and the window under
-# Xvfb (xvfb-run, from Debian's xvfb package).
+# Xvfb (xvfb-run, from Debian's xvfb package). Folders open through xdg-open (xdg-utils) in pcmanfm.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+missing=()
+command -v xvfb-run >/dev/null || missing+=(xvfb)
+command -v xdg-open >/dev/null || missing+=(xdg-utils)
+command -v pcmanfm >/dev/null || missing+=(pcmanfm)
+if [ ${#missing[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}"
+fi
 AUTH_PORT="${AUTH_PORT:-5077}"
 STANDIN_HOME="${STANDIN_HOME:-/tmp/taltavio-standin}"
 mkdir -p "$STANDIN_HOME/data"

@@ -11,8 +11,8 @@ public static class AudioVolume
     public static double ToLinear(double percent)
     {
         if (double.IsNaN(percent) || percent < MinimumPercent || percent > MaximumPercent)
-            throw new ArgumentOutOfRangeException(nameof(percent), percent,
-                $"Escolha um volume entre {MinimumPercent:0}% e {MaximumPercent:0}%.");
+            // No parameter name or value, so the message is shown to the user as it stands.
+            throw new ArgumentOutOfRangeException(null, $"Escolha um volume entre {MinimumPercent:0}% e {MaximumPercent:0}%.");
         return percent / 100d;
     }
 }

@@ -111,6 +111,10 @@ public sealed class ZipBackupService(AppPaths paths) : IBackupService
                     throw new InvalidDataException("Hash inválido no backup: " + item.Key);
             }
             var restoredDb = Path.Combine(staging, "data", "taltavio.db");
+            // Pooled connections still hold the old database and its WAL; closing them now folds
+            // the WAL into the old file, so the raw copy below holds it and none of it is written
+            // over the restored one later.
+            SqliteConnection.ClearAllPools();
             if (File.Exists(paths.DatabasePath))
             {
                 var safety = Path.Combine(paths.BackupDirectory, $"before-restore-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
@@ -119,9 +123,6 @@ public sealed class ZipBackupService(AppPaths paths) : IBackupService
                 await ExportAsync(safety, cancellationToken);
                 File.Copy(paths.DatabasePath, paths.DatabasePath + ".before-restore", overwrite: true);
             }
-            // Pooled connections still hold the old database and its WAL; closing them now folds
-            // the WAL into the old file, so none of it is written over the restored one later.
-            SqliteConnection.ClearAllPools();
             // Leftover -wal or -shm files belong to the old database and must not be paired with
             // the copied-in file.
             if (File.Exists(paths.DatabasePath + "-wal")) File.Delete(paths.DatabasePath + "-wal");

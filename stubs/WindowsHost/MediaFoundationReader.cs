@@ -1,5 +1,6 @@
 // Stands in for Windows here: Media Foundation reading. WAV is read through NAudio.Core and MP3
 // through NLayer; a file neither can decode throws.
+using System.Runtime.InteropServices;
 using NLayer;
 
 namespace NAudio.Wave;
@@ -18,7 +19,8 @@ public sealed class MediaFoundationReader : WaveStream
             if (read == 12 && header.AsSpan(0, 4).SequenceEqual("RIFF"u8) && header.AsSpan(8, 4).SequenceEqual("WAVE"u8))
             {
                 _wave = new WaveFileReader(file);
-                WaveFormat = _wave.WaveFormat;
+                // Media Foundation hands on the plain format that an extensible header stands for.
+                WaveFormat = _wave.WaveFormat.Encoding == WaveFormatEncoding.Extensible ? ToStandardWaveFormat(_wave.WaveFormat) : _wave.WaveFormat;
                 return;
             }
         }
@@ -29,6 +31,15 @@ public sealed class MediaFoundationReader : WaveStream
             throw new InvalidDataException("Media Foundation could not decode this file.");
         }
         WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(_mpeg.SampleRate, _mpeg.Channels);
+    }
+
+    // WaveFileReader keeps an extensible header as raw extra data; marshalling it back gives
+    // NAudio's WaveFormatExtensible, which knows its plain format.
+    private static WaveFormat ToStandardWaveFormat(WaveFormat format)
+    {
+        var pointer = WaveFormat.MarshalToPtr(format);
+        try { return ((WaveFormatExtensible)WaveFormat.MarshalFromPtr(pointer)).ToStandardWaveFormat(); }
+        finally { Marshal.FreeHGlobal(pointer); }
     }
 
     public override WaveFormat WaveFormat { get; }

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using TaltaVio.Core;
 using TaltaVio.Infrastructure;
 
@@ -90,6 +91,13 @@ public class InfrastructureTests
         await host.Library.ValidateAsync(kept);
         Assert.False(File.Exists(host.Library.ResolvePath(added)));
         Assert.Single(Directory.GetFiles(host.Paths.BackupDirectory, "before-restore-*.zip"));
+        await using (var copy = new SqliteConnection($"Data Source={host.Paths.DatabasePath}.before-restore;Pooling=False"))
+        {
+            await copy.OpenAsync();
+            using var command = copy.CreateCommand();
+            command.CommandText = "SELECT display_name FROM audio_assets";
+            Assert.Equal("depois", await command.ExecuteScalarAsync());
+        }
 
         await File.WriteAllTextAsync(zip, "corrompido");
         await Assert.ThrowsAnyAsync<InvalidDataException>(() => backup.RestoreAsync(zip));

@@ -164,7 +164,7 @@ public class MainViewModelTests
 
         viewModel.AudioVolumePercent = 5;
         await viewModel.ProcessAudioVolumeFilesCommand.ExecuteAsync(null);
-        Assert.Contains("10%", viewModel.AudioVolumeStatus);
+        Assert.Equal("Escolha um volume entre 10% e 400%.", viewModel.AudioVolumeStatus);
         viewModel.AudioVolumePercent = 200;
         await viewModel.ProcessAudioVolumeFilesCommand.ExecuteAsync(null);
 
