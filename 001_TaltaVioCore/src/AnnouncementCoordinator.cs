@@ -77,15 +77,15 @@ public sealed class AnnouncementCoordinator
                 return await FinishAsync(result, detail);
             }
 
-            // Saved before playback; FinishAsync later saves the final entry under the same
-            // historyId.
-            var running = new PlaybackHistoryEntry(historyId, occurrence.Schedule.Id, occurrence.Audio.Id, occurrence.ScheduledForUtc, started, null, PlaybackResult.Running, spotify.WasPlaying, spotify.PausedByApp, spotify.SessionId, settings.AudioDeviceId, spotify.Detail);
-            await repository.SaveHistoryAsync(running, cancellationToken);
-
             try
             {
                 try
                 {
+                    // Saved before playback, inside the try so that a cancelled token or a failed
+                    // save still resumes the paused player; FinishAsync later saves the final entry
+                    // under the same historyId.
+                    var running = new PlaybackHistoryEntry(historyId, occurrence.Schedule.Id, occurrence.Audio.Id, occurrence.ScheduledForUtc, started, null, PlaybackResult.Running, spotify.WasPlaying, spotify.PausedByApp, spotify.SessionId, settings.AudioDeviceId, spotify.Detail);
+                    await repository.SaveHistoryAsync(running, cancellationToken);
                     await audioPlayer.PlayAsync(
                         audioLibrary.ResolvePath(occurrence.Audio),
                         settings.FollowDefaultAudioDevice ? null : settings.AudioDeviceId,

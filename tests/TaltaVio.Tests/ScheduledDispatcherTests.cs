@@ -1,4 +1,5 @@
 using TaltaVio.Core;
+using TaltaVio.Desktop.Services;
 
 namespace TaltaVio.Tests;
 
@@ -48,6 +49,41 @@ public class ScheduledDispatcherTests
         Assert.Contains("permaneceu pausado", completed[1].Detail);
         Assert.Contains("\"Paused\"", File.ReadAllText(host.SessionsFile));
         Assert.Equal(2, Directory.GetFiles(host.CaptureDirectory).Length);
+    }
+
+    /// <summary>
+    /// Cancels the run right after the controller has paused the player.
+    /// </summary>
+    private sealed class CancelAfterPause(IMediaSessionController inner, CancellationTokenSource cancellation) : IMediaSessionController
+    {
+        public Task<IReadOnlyList<MediaSessionInfo>> GetAvailableSessionsAsync(CancellationToken cancellationToken = default) => inner.GetAvailableSessionsAsync(cancellationToken);
+        public Task RestoreSpotifyAsync(SpotifySnapshot snapshot, CancellationToken cancellationToken = default) => inner.RestoreSpotifyAsync(snapshot, cancellationToken);
+        public async Task<SpotifySnapshot> CaptureAndPauseSpotifyAsync(string? preferredSessionId, CancellationToken cancellationToken = default)
+        {
+            var snapshot = await inner.CaptureAndPauseSpotifyAsync(preferredSessionId, cancellationToken);
+            cancellation.Cancel();
+            return snapshot;
+        }
+    }
+
+    [Fact]
+    public async Task RunCancelledAfterThePauseResumesThePlayerAndRecordsItsEnd()
+    {
+        using var host = new TestHost();
+        await host.Repository.InitializeAsync();
+        host.WriteSessions("""[{"id":"Spotify.exe","status":"Playing","canPause":true}]""");
+        var audio = await host.ImportToneAsync("aviso");
+        var schedule = Weekly(audio, new TimeOnly(10, 0));
+        await host.Repository.SaveScheduleConfigurationAsync([schedule]);
+        using var cancellation = new CancellationTokenSource();
+        var coordinator = new AnnouncementCoordinator(host.Repository, host.Library, PlatformServices.CreateAudioPlayer(),
+            new CancelAfterPause(PlatformServices.CreateMediaSessionController(), cancellation), host.Clock);
+
+        var entry = await coordinator.ExecuteAsync(new DueOccurrence(schedule, audio, host.Clock.UtcNow, false), new AppSettings(), cancellation.Token);
+
+        Assert.Equal((PlaybackResult.Cancelled, "Reprodução cancelada. Player retomado e confirmado após o aviso."), (entry.Result, entry.Detail));
+        Assert.Equal(PlaybackResult.Cancelled, Assert.Single(await host.Repository.GetHistoryAsync()).Result);
+        Assert.Contains("\"Playing\"", File.ReadAllText(host.SessionsFile));
     }
 
     [Fact]

@@ -59,13 +59,13 @@ public sealed class WindowsMediaSessionController : IMediaSessionController
                 selection.Session.AppName + " recusou o comando de pausa.");
 
         // Ten polls 100 ms apart give the one-second window named in the message below; change
-        // both together. Cancellation here throws even though Pause was already sent.
+        // both together. Pause was already sent, so the polls ignore cancellation and the caller
+        // gets the snapshot it needs to resume the player.
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             if (selected.GetPlaybackInfo().PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused)
                 return new SpotifySnapshot(true, true, true, selected.SourceAppUserModelId, selection.Detail);
-            await Task.Delay(100, cancellationToken);
+            await Task.Delay(100, CancellationToken.None);
         }
 
         return new SpotifySnapshot(true, true, false, selected.SourceAppUserModelId,
