@@ -122,6 +122,11 @@ public class App : Application
 
             window.Opened += async (_, _) =>
             {
+                // Opened is raised again each time the hidden window is shown; once the monitor
+                // runs, setup is not repeated.
+                if (_authenticationMonitorCancellation is not null)
+                    return;
+
                 try
                 {
                     // If initialization throws, neither the scheduler nor the minute-by-minute

@@ -166,7 +166,10 @@ public class MainViewModelTests
         await viewModel.ProcessAudioVolumeFilesCommand.ExecuteAsync(null);
         Assert.Equal("Escolha um volume entre 10% e 400%.", viewModel.AudioVolumeStatus);
         viewModel.AudioVolumePercent = 200;
-        await viewModel.ProcessAudioVolumeFilesCommand.ExecuteAsync(null);
+        var processing = viewModel.ProcessAudioVolumeFilesCommand.ExecuteAsync(null);
+        viewModel.SelectedAudioVolumeFile = viewModel.AudioVolumeFiles[1];
+        viewModel.RemoveSelectedAudioVolumeFileCommand.Execute(null);
+        await processing;
 
         Assert.StartsWith("Tratamento concluído: 2 arquivo(s) em Downloads, 0 falha(s). 2 arquivo(s)", viewModel.AudioVolumeStatus);
         Assert.All(viewModel.AudioVolumeFiles, x => Assert.StartsWith("Concluído — picos foram limitados", x.Status));

@@ -15,7 +15,9 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void RemoveSelectedAudioVolumeFile()
     {
-        if (SelectedAudioVolumeFile is null)
+        // Refused while processing runs, like a clear, because the export loop enumerates this
+        // same collection across awaits.
+        if (SelectedAudioVolumeFile is null || IsAudioVolumeBusy)
         {
             return;
         }

@@ -717,8 +717,8 @@ public partial class MainViewModel : ViewModelBase
             Guid? selectedHolidayDayItemId = SelectedHolidayDayItem?.Assignment.Id;
             Guid? selectedHolidayPresetId = SelectedHolidayPreset?.PresetId;
 
-            (IReadOnlyList<HolidayScheduleTemplate> templates, IReadOnlyList<HolidayAssignment> assignments) = await _holidaySchedule.GetSettingsAsync();
             await _holidaySchedule.ExpireLegacyAssignmentsAsync(CancellationToken.None);
+            (IReadOnlyList<HolidayScheduleTemplate> templates, IReadOnlyList<HolidayAssignment> assignments) = await _holidaySchedule.GetSettingsAsync();
             var audioNames = _audioAssets.ToDictionary(x => x.Id, x => x.DisplayName);
             var templateRows = templates
                 .OrderBy(x => x.LocalTime)
