@@ -551,10 +551,11 @@ public sealed class SqliteRadioRepository : IRadioRepository
     /// foreign_keys is a per-connection setting that SQLite leaves off by default, so it is set on
     /// every open. The REFERENCES clauses and the ON DELETE CASCADE on preset items depend on it.
     /// busy_timeout makes a locked database wait up to 5000 ms before reporting busy. The caller
-    /// owns the returned connection and must dispose it.
+    /// owns the returned connection and must dispose it; when the open or a pragma fails, it is
+    /// disposed here.
     /// </summary>
     private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
-    { var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(cancellationToken); await using var cmd=connection.CreateCommand(); cmd.CommandText="PRAGMA foreign_keys=ON; PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;"; await cmd.ExecuteNonQueryAsync(cancellationToken); return connection; }
+    { var connection=new SqliteConnection(_connectionString); try { await connection.OpenAsync(cancellationToken); await using var cmd=connection.CreateCommand(); cmd.CommandText="PRAGMA foreign_keys=ON; PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;"; await cmd.ExecuteNonQueryAsync(cancellationToken); return connection; } catch { await connection.DisposeAsync(); throw; } }
     /// <summary>
     /// Null becomes DBNull.Value, so optional fields are stored as SQL NULL.
     /// </summary>

@@ -111,6 +111,8 @@ public sealed class ZipBackupService(AppPaths paths) : IBackupService
                     throw new InvalidDataException("Hash inválido no backup: " + item.Key);
             }
             var restoredDb = Path.Combine(staging, "data", "taltavio.db");
+            // Checked before any live file is touched, as the hashes are.
+            if (!File.Exists(restoredDb)) throw new InvalidDataException("Arquivo ausente no backup: data/taltavio.db");
             // Pooled connections still hold the old database and its WAL; closing them now folds
             // the WAL into the old file, so the raw copy below holds it and none of it is written
             // over the restored one later.
