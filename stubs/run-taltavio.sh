@@ -26,7 +26,7 @@ dotnet stubs/GestaAuth/bin/Debug/net10.0/GestaAuth.dll "$AUTH_PORT" "$STANDIN_HO
 AUTH_PID=$!
 trap 'kill $AUTH_PID 2>/dev/null || true' EXIT
 if [ -n "${DISPLAY:-}" ]; then
-  dotnet run --project 003_TaltaVioDesktop -f net10.0 -- "$@"
+  dotnet run --project TaltaVio.Desktop -f net10.0 -- "$@"
 else
-  xvfb-run -a dotnet run --project 003_TaltaVioDesktop -f net10.0 -- "$@"
+  xvfb-run -a dotnet run --project TaltaVio.Desktop -f net10.0 -- "$@"
 fi
