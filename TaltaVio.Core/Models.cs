@@ -1,5 +1,3 @@
-using System;
-
 namespace TaltaVio.Core;
 
 public sealed record AudioAsset(

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace TaltaVio.Core;
 
 public sealed class SystemClock : IClock

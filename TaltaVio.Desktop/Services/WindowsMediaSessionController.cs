@@ -1,4 +1,3 @@
-using System.Linq;
 using Windows.Media.Control;
 using TaltaVio.Core;
 

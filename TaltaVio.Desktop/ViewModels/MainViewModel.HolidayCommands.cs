@@ -1,12 +1,5 @@
 using System.Collections.ObjectModel;
-using System.Net.Http;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Avalonia.Media.Imaging;
 using TaltaVio.Core;
 
 namespace TaltaVio.Desktop.ViewModels;

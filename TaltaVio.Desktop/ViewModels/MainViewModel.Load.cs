@@ -1,12 +1,4 @@
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using NAudio.CoreAudioApi;
 using TaltaVio.Core;
-using TaltaVio.Infrastructure;
-using System.Text.Json;
-using Windows.Media.Control;
 
 namespace TaltaVio.Desktop.ViewModels;
 

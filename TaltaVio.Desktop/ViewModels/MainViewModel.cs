@@ -7,7 +7,6 @@ using TaltaVio.Core;
 using TaltaVio.Desktop.Services;
 using System.Collections.ObjectModel;
 using DayOfWeek = System.DayOfWeek;
-using HttpRequestException = System.Net.Http.HttpRequestException;
 
 namespace TaltaVio.Desktop.ViewModels;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using TaltaVio.Core;
 
 namespace TaltaVio.Desktop.ViewModels;
 
