@@ -54,7 +54,7 @@ public partial class MainViewModel : ViewModelBase
         {
             // Called only to validate the percentage; the result is discarded. An out-of-range
             // value throws, and its message becomes the status before any file is touched.
-            TaltaVio.Core.AudioVolume.ToLinear(AudioVolumePercent);
+            AudioVolume.ToLinear(AudioVolumePercent);
         }
         catch (ArgumentOutOfRangeException exception)
         {

@@ -66,7 +66,6 @@ public partial class MainViewModel
             .GroupBy(assignment => assignment.LocalDate)
             .ToDictionary(group => group.Key, group => group.Count());
 
-        // Apenas dois anos entram por padrão.
         var years = Enumerable.Range(today.Year, 2);
         // This covers the current year and the next one only.
         var holidays = years

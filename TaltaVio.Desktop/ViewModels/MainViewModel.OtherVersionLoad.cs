@@ -23,7 +23,7 @@ public partial class MainViewModel : ViewModelBase
         var templates = await storage.ListHolidayScheduleTemplatesAsync();
         var customHolidays = await storage.ListCustomHolidayDefinitionsAsync();
         var settings = await storage.LoadSettingsAsync();
-        var deviavailable = await service.DeviceAvailableAsync(settings.AudioDeviceId);
+        var deviceAvailable = await service.DeviceAvailableAsync(settings.AudioDeviceId);
         var today = ClockService.GetLocalDate();
         // ToDictionary throws if two audios share an Id.
         var names = audios.ToDictionary(x => x.Id, x => x.DisplayName);
@@ -34,7 +34,7 @@ public partial class MainViewModel : ViewModelBase
         // list.
         OnPropertyChanged(nameof(SelectedDevice));
         Settings = settings;
-        IsDeviceAvailable = deviavailable;
+        IsDeviceAvailable = deviceAvailable;
         IsSettingsOpen = !IsSeleted;
         Schedule = new ObservableCollection<ScheduleRow>(schedule.Select(x => new ScheduleRow(x)));
         History = new ObservableCollection<HistoryRow>(history.Select(x => new HistoryRow(x)));

@@ -6,13 +6,12 @@ using CommunityToolkit.Mvvm.Input;
 using TaltaVio.Core;
 using TaltaVio.Desktop.Services;
 using System.Collections.ObjectModel;
-using DayOfWeek = System.DayOfWeek;
 
 namespace TaltaVio.Desktop.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    private readonly Core.IRadioRepository repository; private readonly IAudioLibrary audioLibrary; private readonly IAudioPlayer audioPlayer;
+    private readonly IRadioRepository repository; private readonly IAudioLibrary audioLibrary; private readonly IAudioPlayer audioPlayer;
     private readonly IAudioVolumeProcessor audioVolumeProcessor;
     private readonly IMediaSessionController mediaSessions;
     private readonly IBackupService backupService; private readonly IStartupManager startupManager; private readonly IAdminPasswordService adminPasswords;
@@ -24,7 +23,7 @@ public partial class MainViewModel : ViewModelBase
     /// Allows a single holder at a time, so holiday notification checks do not overlap.
     /// </summary>
     private readonly SemaphoreSlim holidayNotificationLock;
-    public MainViewModel(Core.IRadioRepository repository, IAudioLibrary audioLibrary, IAudioPlayer audioPlayer, IAudioVolumeProcessor audioVolumeProcessor, IMediaSessionController mediaSessions, IBackupService backupService, IStartupManager startupManager, IAdminPasswordService adminPasswords, IUserDialogService dialogs, IGestaAuthenticationService authentication, IUserNotificationService notifications, IClock clock)
+    public MainViewModel(IRadioRepository repository, IAudioLibrary audioLibrary, IAudioPlayer audioPlayer, IAudioVolumeProcessor audioVolumeProcessor, IMediaSessionController mediaSessions, IBackupService backupService, IStartupManager startupManager, IAdminPasswordService adminPasswords, IUserDialogService dialogs, IGestaAuthenticationService authentication, IUserNotificationService notifications, IClock clock)
     {
         this.repository = repository; this.audioLibrary = audioLibrary; this.audioPlayer = audioPlayer;
         this.audioVolumeProcessor = audioVolumeProcessor;
